@@ -1,0 +1,15 @@
+using Plugin;
+using Serilog;
+
+namespace SailPlayPlugin
+{
+    public static class PluginContext
+    {
+        public static ILogger Log { get; private set; }
+
+        public static void Initialize()
+        {
+            Log = Serilog.Log.ForContext("PluginName", Consts.PluginName);
+        }
+    }
+}
